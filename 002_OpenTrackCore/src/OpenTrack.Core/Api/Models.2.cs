@@ -1,0 +1,28 @@
+using System.Text.Json.Serialization;
+
+namespace OpenTrack.Api;
+
+public sealed record UserProfile(
+    string Id,
+    string Email,
+    string Name,
+    string AvatarUrl,
+    string TimeZone,
+    int WeekStart,
+    string? TimeFormat = null,
+    string? DateFormat = null);
+
+public sealed record MeResponse(
+    UserProfile User,
+    IReadOnlyList<Membership> Workspaces);
+
+public sealed record ExtensionTokenResponse(
+    string ApiKey,
+    UserProfile User,
+    IReadOnlyList<Membership> Workspaces);
+
+public sealed record ProjectRef(string Id, string Name, string? Color, string? ClientName);
+
+public sealed record TaskRef(string Id, string Name);
+
+public sealed record TagRef(string Id, string Name);
