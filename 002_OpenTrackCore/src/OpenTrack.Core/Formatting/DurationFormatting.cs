@@ -3,13 +3,6 @@ using System.Globalization;
 
 namespace OpenTrack.Formatting;
 
-public enum DurationFormat
-{
-    Full,    // 00:45:32
-    Compact, // 0:45
-    Decimal, // 0.75
-}
-
 /// <summary>
 /// Human time strings for entry lists, reports and the tray tooltip. The data lives as
 /// integer seconds; this is pure presentation. Negative values keep their sign.

@@ -5,13 +5,6 @@ using System.Text;
 
 namespace OpenTrack.Formatting;
 
-public enum NumberFormat
-{
-    DotComma,   // 1.234,50
-    CommaDot,   // 1,234.50
-    SpaceComma, // 1 234,50
-}
-
 /// <summary>
 /// Money strings: the currency symbol followed by the amount in the chosen number format.
 /// </summary>

@@ -107,7 +107,7 @@ public sealed class TrackerStore
     public long WeekSeconds => Totals.WeekSeconds(WeekEntries, Now);
 
     /// <summary>Whether any entry carries a rate.</summary>
-    public bool ShowsAmounts => Bootstrap?.Entries.Any(e => e.Money.Cents is not null) ?? false;
+    public bool ShowsAmounts => Bootstrap?.Entries.Any(e => e.BillableAmountCents is not null) ?? false;
 
     /// <summary>What to add up in when no entry carries its own currency.</summary>
     public string FallbackCurrency => Bootstrap?.Workspace.Currency ?? "USD";
@@ -491,7 +491,7 @@ public sealed class TrackerStore
         if (WorkspaceId is not { } workspace || _client is not { } client) return;
         var missing = Totals.MissingRequiredFields(
             Bootstrap?.Rules, EntryDescription, hasProject: ProjectId is not null,
-            hasTask: TaskId is not null, taskRequired: SelectedProject?.Tasks.Count > 0);
+            hasTask: TaskId is not null, projectHasTasks: SelectedProject?.Tasks.Count > 0);
         if (missing.Length > 0)
         {
             ErrorMessage = L.F("Required before starting: {0}", missing);
