@@ -1,0 +1,54 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using OpenTrack.Store;
+using OpenTrack.Stubs;
+
+namespace OpenTrack.Tests;
+
+/// <summary>The stand-in server started in-process on a free port, its clock held at noon in the member's zone.</summary>
+sealed class StubHost : IAsyncDisposable
+{
+    readonly WebApplication _app;
+
+    StubHost(WebApplication app)
+    {
+        _app = app;
+        Data = app.Services.GetRequiredService<StubData>();
+        Url = app.Urls.First();
+        var noon = new DateTimeOffset(DateTime.UtcNow.Date.AddHours(15), TimeSpan.Zero);
+        Data.Clock = () => noon;
+    }
+
+    public StubData Data { get; }
+    public string Url { get; }
+    public HttpClient Http { get; } = new();
+
+    public static async Task<StubHost> StartAsync(string? downloads = null)
+    {
+        var app = StubServer.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning", $"--Downloads={downloads}"]);
+        await app.StartAsync();
+        return new StubHost(app);
+    }
+
+    public void Advance(TimeSpan by)
+    {
+        var now = Data.Clock() + by;
+        Data.Clock = () => now;
+    }
+
+    public TrackerStore Store(ICredentialStore? credentials = null) =>
+        new(Settings.InMemory(), credentials ?? new MemoryCredentialStore(), http: Http, clock: () => Data.Clock());
+
+    public async Task<TrackerStore> SignedInAsync()
+    {
+        var store = Store();
+        await store.SignInAsync(Url, Data.PersonalKey);
+        return store;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        Http.Dispose();
+        await _app.DisposeAsync();
+    }
+}
