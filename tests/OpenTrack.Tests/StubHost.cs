@@ -46,6 +46,16 @@ sealed class StubHost : IAsyncDisposable
         return store;
     }
 
+    /// <summary>Waits for work the view models start without handing back a task.</summary>
+    public static async Task Until(Func<bool> condition)
+    {
+        for (var waited = 0; !condition(); waited += 20)
+        {
+            Assert.True(waited < 5000, "timed out");
+            await Task.Delay(20);
+        }
+    }
+
     public async ValueTask DisposeAsync()
     {
         Http.Dispose();
