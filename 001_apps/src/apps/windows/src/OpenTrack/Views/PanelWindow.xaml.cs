@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -11,7 +10,7 @@ using Forms = System.Windows.Forms;
 namespace OpenTrack.Windows.Views;
 
 /// <summary>The flyout beside the tray icon: sign-in, the timer, the picker, totals and recent entries.</summary>
-public partial class PanelWindow : Window
+public partial class PanelWindow : ReusableWindow
 {
     private const double Gap = 12;
     private readonly PanelViewModel _model;
@@ -42,14 +41,6 @@ public partial class PanelWindow : Window
         Activate();
     }
 
-    public void ApplyTheme() => WindowFrame.ApplyTheme(this);
-
-    protected override void OnSourceInitialized(EventArgs e)
-    {
-        base.OnSourceInitialized(e);
-        ApplyTheme();
-    }
-
     protected override void OnDeactivated(EventArgs e)
     {
         base.OnDeactivated(e);
@@ -60,14 +51,6 @@ public partial class PanelWindow : Window
     {
         base.OnKeyDown(e);
         if (e.Key == Key.Escape) Hide();
-    }
-
-    // App shows this same window again, so closing only hides it; when the app shuts down, WPF ignores the cancel.
-    protected override void OnClosing(CancelEventArgs e)
-    {
-        e.Cancel = true;
-        Hide();
-        base.OnClosing(e);
     }
 
     private static double Within(double value, double min, double max) => Math.Max(min, Math.Min(value, max));
