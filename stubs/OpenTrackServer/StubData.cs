@@ -7,7 +7,10 @@ namespace OpenTrack.Stubs;
 /// <summary>The stand-in server's state: one member, their workspaces and projects, API keys, connect codes and entries.</summary>
 public sealed class StubData
 {
-    public sealed record Workspace(Membership Membership, BootstrapWorkspace Info, TrackingRules Rules, List<Project> Projects);
+    public sealed record Workspace(Membership Membership, BootstrapWorkspace Info, TrackingRules Rules, List<Project> Projects)
+    {
+        public PickerProject? Project(string? id) => Projects.FirstOrDefault(p => p.Picker.Id == id)?.Picker;
+    }
 
     public sealed record Project(PickerProject Picker, long? RateCents);
 
@@ -79,12 +82,18 @@ public sealed class StubData
     public Entry Start(string workspace) =>
         new() { Id = $"e{Interlocked.Increment(ref _nextId)}", WorkspaceId = workspace, StartAt = Clock() };
 
+    /// <summary>Makes <paramref name="entry"/> the running one, ending the one it replaces.</summary>
+    public void Begin(Workspace workspace, Entry entry)
+    {
+        if (Running(workspace.Info.Id) is { } running) Stop(workspace, running, entry.StartAt);
+        Entries.Add(entry);
+    }
+
     /// <summary>Ends an entry and snapshots its amount from the project's hourly rate.</summary>
     public void Stop(Workspace workspace, Entry entry, DateTimeOffset end)
     {
         entry.EndAt = end;
-        var project = workspace.Projects.FirstOrDefault(p => p.Picker.Id == entry.ProjectId);
-        if (entry.IsBillable && project?.RateCents is { } rate)
+        if (entry.IsBillable && workspace.Projects.FirstOrDefault(p => p.Picker.Id == entry.ProjectId)?.RateCents is { } rate)
         {
             entry.AmountCents = (long)Math.Round(rate * (entry.EndAt.Value - entry.StartAt).TotalHours);
             entry.Currency = workspace.Info.Currency;
@@ -93,8 +102,7 @@ public sealed class StubData
 
     public TimeEntry ToTimeEntry(Entry e)
     {
-        var project = Workspaces.First(w => w.Info.Id == e.WorkspaceId).Projects
-            .Select(p => p.Picker).FirstOrDefault(p => p.Id == e.ProjectId);
+        var project = Workspaces.First(w => w.Info.Id == e.WorkspaceId).Project(e.ProjectId);
         var task = project?.Tasks.FirstOrDefault(t => t.Id == e.TaskId);
         long? seconds = e.EndAt is { } end ? (long)(end - e.StartAt).TotalSeconds : null;
         return new TimeEntry(e.Id, e.Description, e.StartAt, e.EndAt, seconds, e.IsBillable,
@@ -106,7 +114,7 @@ public sealed class StubData
     {
         var entry = new Entry { Id = $"e{++_nextId}", WorkspaceId = workspace, Description = description, StartAt = start, ProjectId = project, TaskId = task };
         var ws = Workspaces.First(w => w.Info.Id == workspace);
-        entry.IsBillable = ws.Projects.First(p => p.Picker.Id == project).Picker.BillableByDefault;
+        entry.IsBillable = ws.Project(project)!.BillableByDefault;
         Stop(ws, entry, start + length);
         Entries.Add(entry);
     }

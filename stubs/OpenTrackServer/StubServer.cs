@@ -83,10 +83,10 @@ public static class StubServer
         {
             var entry = data.Start(workspace);
             Apply(w, entry, body);
+            var project = w.Project(entry.ProjectId);
             if (!body.TryGetProperty("isBillable", out var billable) || billable.ValueKind == JsonValueKind.Null)
-                entry.IsBillable = w.Projects.FirstOrDefault(p => p.Picker.Id == entry.ProjectId)?.Picker.BillableByDefault ?? false;
+                entry.IsBillable = project?.BillableByDefault ?? false;
 
-            var project = w.Projects.FirstOrDefault(p => p.Picker.Id == entry.ProjectId)?.Picker;
             var required = w.Rules.RequiredFields;
             var missing = new Dictionary<string, string[]>();
             if (required.Project && project is null) missing["projectId"] = ["A project is required."];
@@ -95,8 +95,7 @@ public static class StubServer
             if (missing.Count > 0)
                 return Error(422, "VALIDATION", "Required fields are missing", missing);
 
-            if (data.Running(workspace) is { } running) data.Stop(w, running, entry.StartAt);
-            data.Entries.Add(entry);
+            data.Begin(w, entry);
             return Results.Ok(new RunningResponse(data.ToTimeEntry(entry)));
         }));
 
@@ -128,8 +127,7 @@ public static class StubServer
                 return Error(404, "NOT_FOUND", "No such entry.");
             var entry = data.Start(workspace);
             (entry.Description, entry.ProjectId, entry.TaskId, entry.IsBillable) = (source.Description, source.ProjectId, source.TaskId, source.IsBillable);
-            if (data.Running(workspace) is { } running) data.Stop(w, running, entry.StartAt);
-            data.Entries.Add(entry);
+            data.Begin(w, entry);
             return Results.Ok(new RunningResponse(data.ToTimeEntry(entry)));
         }));
 
@@ -159,10 +157,9 @@ public static class StubServer
         if (body.ValueKind != JsonValueKind.Object) return;
         if (body.TryGetProperty("description", out _)) entry.Description = Text(body, "description")?.Trim() ?? "";
         if (body.TryGetProperty("projectId", out _))
-            entry.ProjectId = workspace.Projects.FirstOrDefault(p => p.Picker.Id == Text(body, "projectId"))?.Picker.Id;
+            entry.ProjectId = workspace.Project(Text(body, "projectId"))?.Id;
         if (body.TryGetProperty("taskId", out _))
-            entry.TaskId = workspace.Projects.FirstOrDefault(p => p.Picker.Id == entry.ProjectId)?.Picker.Tasks
-                .FirstOrDefault(t => t.Id == Text(body, "taskId"))?.Id;
+            entry.TaskId = workspace.Project(entry.ProjectId)?.Tasks.FirstOrDefault(t => t.Id == Text(body, "taskId"))?.Id;
         if (body.TryGetProperty("isBillable", out var billable) && billable.ValueKind is JsonValueKind.True or JsonValueKind.False)
             entry.IsBillable = billable.GetBoolean();
     }

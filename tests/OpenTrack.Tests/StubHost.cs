@@ -46,6 +46,18 @@ sealed class StubHost : IAsyncDisposable
         return store;
     }
 
+    /// <summary>Plays the browser: opens the connect page <paramref name="store"/> hands out and returns its redirect to the app.</summary>
+    public async Task<Uri> SignInThroughBrowserAsync(TrackerStore store)
+    {
+        var opened = new TaskCompletionSource<Uri>();
+        var signIn = store.SignInWithBrowserAsync(Url, opened.SetResult);
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var callback = (await browser.GetAsync(await opened.Task)).Headers.Location!;
+        Assert.True(store.HandleCallback(callback.OriginalString));
+        await signIn;
+        return callback;
+    }
+
     /// <summary>Waits for work the view models start without handing back a task.</summary>
     public static async Task Until(Func<bool> condition)
     {

@@ -40,18 +40,13 @@ public class TrackerStoreTests
         await cancelled;
         Assert.Equal((false, false), (store.IsAwaitingBrowser, store.IsSignedIn));
 
-        var opened = new TaskCompletionSource<Uri>();
-        var signIn = store.SignInWithBrowserAsync(server.Url, opened.SetResult);
-        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        var page = await browser.GetAsync(await opened.Task);
-        Assert.StartsWith("opentrack://connect?code=", page.Headers.Location!.OriginalString);
-        Assert.True(store.HandleCallback(page.Headers.Location!.OriginalString));
-        await signIn;
+        var callback = await server.SignInThroughBrowserAsync(store);
+        Assert.StartsWith("opentrack://connect?code=", callback.OriginalString);
 
         Assert.Equal((Phase.Ready, "ada@example.com"), (store.Phase, store.Me!.User.Email));
         // The code was single-use.
         var replay = await Assert.ThrowsAsync<ApiException>(() => new ApiClient(new Uri(server.Url), null, server.Http)
-            .ExchangeConnectCodeAsync(System.Web.HttpUtility.ParseQueryString(page.Headers.Location.Query)["code"]!, "x"));
+            .ExchangeConnectCodeAsync(System.Web.HttpUtility.ParseQueryString(callback.Query)["code"]!, "x"));
         Assert.Equal(400, replay.Status);
     }
 
@@ -61,11 +56,7 @@ public class TrackerStoreTests
         await using var server = await StubHost.StartAsync();
         var credentials = new MemoryCredentialStore();
         var store = server.Store(credentials);
-        var opened = new TaskCompletionSource<Uri>();
-        var signIn = store.SignInWithBrowserAsync(server.Url, opened.SetResult);
-        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        store.HandleCallback((await browser.GetAsync(await opened.Task)).Headers.Location!.OriginalString);
-        await signIn;
+        await server.SignInThroughBrowserAsync(store);
         var key = credentials.Read(server.Url)!;
 
         await store.SignOutAsync();

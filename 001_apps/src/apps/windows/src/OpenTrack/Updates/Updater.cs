@@ -112,21 +112,24 @@ public sealed class Updater
             if (!UpdateVerifier.Verify(path, file))
             {
                 Directory.Delete(folder, recursive: true);
-                IsInstalling = false;
-                Report(L.T("The update failed verification and was not installed."));
+                Finish(L.T("The update failed verification and was not installed."));
                 return;
             }
             Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
-            IsInstalling = false;
-            Report("");
+            Finish("");
             _quit();
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException or UnauthorizedAccessException or Win32Exception)
         {
             Log.Write($"Update install failed: {ex.Message}");
             if (Directory.Exists(folder)) Directory.Delete(folder, recursive: true);
+            Finish(L.T("Could not install the update."));
+        }
+
+        void Finish(string status)
+        {
             IsInstalling = false;
-            Report(L.T("Could not install the update."));
+            Report(status);
         }
     }
 
