@@ -67,7 +67,8 @@ public sealed class StubData
     /// <summary>The server's time; a test may move it on instead of waiting.</summary>
     public Func<DateTimeOffset> Clock { get; set; } = () => DateTimeOffset.UtcNow;
 
-    public UserProfile User { get; }
+    /// <summary>The member; a test may change their preferences.</summary>
+    public UserProfile User { get; set; }
     public string PersonalKey { get; }
     public List<Workspace> Workspaces { get; } = [];
     public HashSet<string> Keys { get; } = [];

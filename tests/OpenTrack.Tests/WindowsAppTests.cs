@@ -85,6 +85,11 @@ public class WindowsAppTests
         Assert.True(model.IsSignedOut);
 
         model.Server = server.Url;
+        model.ConnectWithKey("ot_mistyped", () => { });
+        await StubHost.Until(() => store.ErrorMessage is not null && !store.IsBusy);
+        // A failed attempt keeps the typed server, so that the retry goes there too.
+        Assert.Equal(server.Url, model.Server);
+        server.Data.User = server.Data.User with { TimeFormat = "12h" };
         var connected = new TaskCompletionSource();
         model.ConnectWithKey(server.Data.PersonalKey, connected.SetResult);
         await connected.Task;
@@ -94,7 +99,7 @@ public class WindowsAppTests
         await StubHost.Until(() => server.Data.Running("ws-acme") is not null && !store.IsBusy);
         server.Advance(TimeSpan.FromSeconds(65));
         store.Tick();
-        Assert.Equal((true, "0:01:05"), (model.IsTracking, model.ClockText));
+        Assert.Equal((true, "0:01:05", "Started at 12:00 PM"), (model.IsTracking, model.ClockText, model.StatusText));
     }
 
     [Fact]

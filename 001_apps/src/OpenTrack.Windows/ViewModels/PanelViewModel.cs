@@ -19,6 +19,7 @@ public sealed class PanelViewModel : Observable
     readonly IShell _shell;
     bool? _pendingTracking;
     string _server;
+    Phase _phase;
 
     public PanelViewModel(TrackerStore store, Updater updater, IShell shell)
     {
@@ -26,6 +27,7 @@ public sealed class PanelViewModel : Observable
         Updater = updater;
         _shell = shell;
         _server = ServerAddress(store);
+        _phase = store.Phase;
 
         store.Changed += OnChanged;
         store.Ticked += OnTicked;
@@ -251,8 +253,9 @@ public sealed class PanelViewModel : Observable
 
     void OnChanged()
     {
-        // While signed out and idle, keep the field aimed at the place the account lives.
-        if (Store is { Phase: Phase.SignedOut, IsBusy: false }) _server = ServerAddress(Store);
+        // On signing out, aim the field at the place the account lived; a failed sign-in keeps what was typed.
+        if (Store is { Phase: Phase.SignedOut, IsBusy: false } && _phase != Phase.SignedOut) _server = ServerAddress(Store);
+        _phase = Store.Phase;
         Rebuild();
         Raise(string.Empty);
     }

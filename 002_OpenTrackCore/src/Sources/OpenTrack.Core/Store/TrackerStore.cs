@@ -88,10 +88,10 @@ public sealed class TrackerStore
 
     public TimeZoneInfo TimeZone => TimeZones.Find(TimeZoneId);
 
-    /// <summary>The viewer's clock preference; files written on another platform may
-    /// say anything, and only "h12" overrides the locale.</summary>
+    /// <summary>The viewer's clock preference: "12h" (or "h12") reads 12-hour, anything
+    /// else 24-hour.</summary>
     public bool Uses12HourClock =>
-        (Bootstrap?.Viewer.TimeFormat ?? Me?.User.TimeFormat) == "h12";
+        (Bootstrap?.Viewer.TimeFormat ?? Me?.User.TimeFormat) is "12h" or "h12";
 
     public Uri WebAppUrl =>
         CurrentWorkspace is { } membership
