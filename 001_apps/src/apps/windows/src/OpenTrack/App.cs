@@ -101,8 +101,10 @@ public partial class App : Application, IShell
         return new TrackerStore(settings, new CredentialManager());
     }
 
-    private void HandleArguments(string[] args, bool remote)
+    private async void HandleArguments(string[] args, bool remote)
     {
+        // The timer switches act on the server's timer, which a loading account has not fetched yet.
+        if (_store.Phase == Phase.Loading && args.Any(a => a is "--toggle" or "--start" or "--stop")) await _store.RefreshAllAsync();
         bool handled = false, background = false;
         foreach (var arg in args)
         {
