@@ -254,7 +254,7 @@ public sealed class PanelViewModel : Observable
     void OnChanged()
     {
         // On signing out, aim the field at the place the account lived; a failed sign-in keeps what was typed.
-        if (Store is { Phase: Phase.SignedOut, IsBusy: false } && _phase != Phase.SignedOut) _server = ServerAddress(Store);
+        if (Store.Phase == Phase.SignedOut && _phase != Phase.SignedOut) _server = ServerAddress(Store);
         _phase = Store.Phase;
         Rebuild();
         Raise(string.Empty);
