@@ -70,6 +70,19 @@ public class TrackerStoreTests
     public async Task RefreshLoadsTheAccountAndTimersRunningElsewhere()
     {
         await using var server = await StubHost.StartAsync();
+
+        // A launch before the network is up loads nothing; the next poll that reaches the server loads the account.
+        var offline = true;
+        using var http = new HttpClient(new Unplugged(() => offline));
+        var credentials = new MemoryCredentialStore();
+        credentials.Save(server.Url, server.Data.PersonalKey);
+        var launched = new TrackerStore(new Settings { ServerUrl = server.Url, WorkspaceId = "ws-acme" }, credentials, http: http);
+        await launched.RefreshAllAsync();
+        Assert.Equal((Phase.Ready, null), (launched.Phase, launched.Bootstrap));
+        offline = false;
+        await launched.RefreshRunningAsync();
+        Assert.Equal(("Acme", "ada@example.com"), (launched.Bootstrap?.Workspace.Name, launched.Me?.User.Email));
+
         var store = await server.SignedInAsync();
         var other = new ApiClient(new Uri(server.Url), server.Data.PersonalKey, server.Http);
         await other.StartTimerAsync("ws-studio", new EntryPatch { Description = "Logo", ProjectId = Optional<string>.Of("p-brand") });
@@ -83,6 +96,13 @@ public class TrackerStoreTests
         Assert.Equal(4, store.Projects.Count);
         Assert.Equal("Acme", store.Bootstrap!.Workspace.Name);
         Assert.Equal(("Studio", "Logo"), (store.OtherRunning.Single().Workspace.Name, store.OtherRunning.Single().Entry.Description));
+    }
+
+    /// <summary>A connection that fails while <paramref name="offline"/> says so.</summary>
+    sealed class Unplugged(Func<bool> offline) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            offline() ? throw new HttpRequestException("offline") : base.SendAsync(request, ct);
     }
 
     [Fact]

@@ -416,7 +416,8 @@ public sealed class TrackerStore
             var running = await client.RunningAsync(workspace);
             if (generation != _generation) return;
 
-            if (running?.Id != Running?.Id)
+            // A load that failed (say, a launch before the network was up) is retried here too.
+            if (running?.Id != Running?.Id || Bootstrap is null)
             {
                 await ReloadAsync();
                 return;
