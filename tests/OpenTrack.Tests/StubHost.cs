@@ -36,12 +36,12 @@ sealed class StubHost : IAsyncDisposable
         Data.Clock = () => now;
     }
 
-    public TrackerStore Store(ICredentialStore? credentials = null) =>
-        new(Settings.InMemory(), credentials ?? new MemoryCredentialStore(), http: Http, clock: () => Data.Clock());
+    public TrackerStore Store(ICredentialStore? credentials = null, HttpClient? http = null) =>
+        new(Settings.InMemory(), credentials ?? new MemoryCredentialStore(), http: http ?? Http, clock: () => Data.Clock());
 
-    public async Task<TrackerStore> SignedInAsync()
+    public async Task<TrackerStore> SignedInAsync(HttpClient? http = null)
     {
-        var store = Store();
+        var store = Store(http: http);
         await store.SignInAsync(Url, Data.PersonalKey);
         return store;
     }

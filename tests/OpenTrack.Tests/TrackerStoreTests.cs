@@ -73,7 +73,7 @@ public class TrackerStoreTests
 
         // A launch before the network is up loads nothing; the next poll that reaches the server loads the account.
         var offline = true;
-        using var http = new HttpClient(new Unplugged(() => offline));
+        using var http = new HttpClient(new Wire(_ => offline ? throw new HttpRequestException("offline") : Task.CompletedTask));
         var credentials = new MemoryCredentialStore();
         credentials.Save(server.Url, server.Data.PersonalKey);
         var launched = new TrackerStore(new Settings { ServerUrl = server.Url, WorkspaceId = "ws-acme" }, credentials, http: http);
@@ -98,11 +98,14 @@ public class TrackerStoreTests
         Assert.Equal(("Studio", "Logo"), (store.OtherRunning.Single().Workspace.Name, store.OtherRunning.Single().Entry.Description));
     }
 
-    /// <summary>A connection that fails while <paramref name="offline"/> says so.</summary>
-    sealed class Unplugged(Func<bool> offline) : DelegatingHandler(new HttpClientHandler())
+    /// <summary>The connection, with <paramref name="before"/> awaited ahead of each request: it can fail or hold it.</summary>
+    sealed class Wire(Func<HttpRequestMessage, Task> before) : DelegatingHandler(new HttpClientHandler())
     {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            offline() ? throw new HttpRequestException("offline") : base.SendAsync(request, ct);
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            await before(request);
+            return await base.SendAsync(request, ct);
+        }
     }
 
     [Fact]
@@ -143,7 +146,9 @@ public class TrackerStoreTests
     public async Task EditsTheRunningEntry()
     {
         await using var server = await StubHost.StartAsync();
-        var store = await server.SignedInAsync();
+        Func<Task> patches = () => Task.CompletedTask;
+        using var http = new HttpClient(new Wire(r => r.Method == HttpMethod.Patch ? patches() : Task.CompletedTask));
+        var store = await server.SignedInAsync(http);
         await store.StartAsync();
 
         store.EntryDescription = "Review";
@@ -157,6 +162,17 @@ public class TrackerStoreTests
         Assert.Equal("t-tickets", store.Running!.Task!.Id);
         await store.SelectProjectAsync(null);
         Assert.Equal((null, null), (entry.ProjectId, entry.TaskId));
+
+        // An edit still on its way when the member switches workspace does not bring its timer along.
+        var (held, gate) = (new TaskCompletionSource(), new TaskCompletionSource());
+        patches = () => { held.SetResult(); return gate.Task; };
+        store.EntryDescription = "Late";
+        var edit = store.CommitDescriptionAsync();
+        await held.Task;
+        await store.SelectWorkspaceAsync("ws-studio");
+        gate.SetResult();
+        await edit;
+        Assert.Equal(("Studio", null), (store.Bootstrap!.Workspace.Name, store.Running));
     }
 
     [Fact]

@@ -600,8 +600,9 @@ public sealed class TrackerStore
             Running is not { } running ||
             _client is not { } client) return;
 
-        await PerformAsync(() => client.UpdateEntryAsync(workspace, running.Id, patch));
+        // Taken before the patch: a workspace switch while it is on its way must not bring this timer along.
         var generation = _generation;
+        await PerformAsync(() => client.UpdateEntryAsync(workspace, running.Id, patch));
         try
         {
             var fresh = await client.RunningAsync(workspace);
