@@ -91,12 +91,12 @@ public partial class App : Application, IShell
     private static TrackerStore CreateStore(Settings settings)
     {
         // Lets a build run against a specific server without touching the stored credentials.
-        var env = Environment.GetEnvironmentVariable("OPENTRACK_SERVER");
+        var server = Environment.GetEnvironmentVariable("OPENTRACK_SERVER");
         var key = Environment.GetEnvironmentVariable("OPENTRACK_API_KEY");
-        if (!string.IsNullOrEmpty(env) && !string.IsNullOrEmpty(key))
+        if (!string.IsNullOrEmpty(server) && !string.IsNullOrEmpty(key))
         {
-            try { return new TrackerStore(Settings.InMemory(), new MemoryCredentialStore(), ServerAddress.Normalize(env), key); }
-            catch (ApiException) { Log.Write($"Ignoring OPENTRACK_SERVER={env}: not a valid address"); }
+            try { return new TrackerStore(Settings.InMemory(), new MemoryCredentialStore(), ServerAddress.Normalize(server), key); }
+            catch (ApiException) { Log.Write($"Ignoring OPENTRACK_SERVER={server}: not a valid address"); }
         }
         return new TrackerStore(settings, new CredentialManager());
     }

@@ -36,14 +36,13 @@ public static class DurationFormatting
     /// <summary>Live elapsed time for the dashboard and the tray icon: `0:12:05`.</summary>
     public static string Clock(long totalSeconds)
     {
-        var has = Math.Max(0, totalSeconds);
-        var (h, m, s) = Split(has);
+        var (h, m, s) = Split(Math.Max(0, totalSeconds));
         return $"{h}:{m:00}:{s:00}";
     }
 
     private static (long H, long M, long S) Split(long totalSeconds)
     {
-        var has = Math.Abs(totalSeconds);
-        return (has / 3600, has % 3600 / 60, has % 60);
+        var seconds = Math.Abs(totalSeconds);
+        return (seconds / 3600, seconds % 3600 / 60, seconds % 60);
     }
 }

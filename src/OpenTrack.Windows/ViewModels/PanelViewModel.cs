@@ -197,8 +197,8 @@ public sealed class PanelViewModel : Observable
 
     public bool HasUpdate => Updater.Available is not null && !Updater.IsSkipped;
 
-    public string UpdateTitle => Updater.Available is { } off
-        ? L.F("Open Track {0} is available", off.Version)
+    public string UpdateTitle => Updater.Available is { } feed
+        ? L.F("Open Track {0} is available", feed.Version)
         : "";
 
     public string UpdateStatus => Updater.Status;

@@ -94,8 +94,8 @@ public sealed class SettingsViewModel : Observable
     }
 
     public bool HasUpdate => _updater.Available is not null;
-    public string UpdateStatus => _updater.Available is { } off && !_updater.IsInstalling && _updater.Status.Length == 0
-        ? OpenTrack.Localization.L.F("Open Track {0} is available", off.Version)
+    public string UpdateStatus => _updater.Available is { } feed && !_updater.IsInstalling && _updater.Status.Length == 0
+        ? OpenTrack.Localization.L.F("Open Track {0} is available", feed.Version)
         : _updater.Status;
     public string Version => AppInfo.Version;
 }
