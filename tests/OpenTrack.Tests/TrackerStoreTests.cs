@@ -16,6 +16,11 @@ public class TrackerStoreTests
         Assert.Equal(("API keys start with ot_", Phase.SignedOut), (store.ErrorMessage, store.Phase));
         await store.SignInAsync(server.Url, "ot_not-a-real-key");
         Assert.Equal(("That API key is not valid.", Phase.SignedOut), (store.ErrorMessage, store.Phase));
+        // A server that refuses the key with 403 rather than 401 refuses it all the same.
+        using var forbidding = new HttpClient(new Forbids("/api/v1/me"));
+        var refused = server.Store(http: forbidding);
+        await refused.SignInAsync(server.Url, server.Data.PersonalKey);
+        Assert.Equal(("That API key is not valid.", Phase.SignedOut), (refused.ErrorMessage, refused.Phase));
         await store.SignInAsync("http://127.0.0.1:9", server.Data.PersonalKey);
         Assert.False(string.IsNullOrEmpty(store.ErrorMessage));
         Assert.False(store.IsSignedIn);
@@ -106,6 +111,15 @@ public class TrackerStoreTests
             await before(request);
             return await base.SendAsync(request, ct);
         }
+    }
+
+    /// <summary>The connection, with the server answering <paramref name="path"/> with 403.</summary>
+    sealed class Forbids(string path) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            request.RequestUri!.AbsolutePath == path
+                ? Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.Forbidden))
+                : base.SendAsync(request, ct);
     }
 
     [Fact]

@@ -144,8 +144,8 @@ public sealed class ApiClient
         }
         using (response)
         {
-            if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
-                throw new ApiException(ApiErrorKind.Unauthenticated, status: 401);
+            if (response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
+                throw new ApiException(ApiErrorKind.Unauthenticated, status: (int)response.StatusCode);
 
             if (!response.IsSuccessStatusCode)
             {
